@@ -14,7 +14,7 @@ namespace Tests
         [Fact]
         public void PingReturnsAtOnceAndAllTenCallbacksArriveThenTheChannelClosesPromptly()
         {
-            using (var host = new HostProcess("Host3.exe", "MONO_THREADS_PER_CPU=8"))
+            using (var host = new HostProcess("Host3.exe", false, "MONO_THREADS_PER_CPU=8"))
             {
                 host.WaitFor("press any key to continue");
                 host.Press();

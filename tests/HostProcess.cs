@@ -7,15 +7,18 @@ using System.Threading;
 
 namespace Tests
 {
-    /// <summary>One of the built hosts, run under mono from the test's folder, driven on stdin.</summary>
+    /// <summary>
+    /// One of the built hosts, run under mono from the test's folder, driven on stdin; in a
+    /// terminal (a pseudo-terminal from script) where it reads single keys.
+    /// </summary>
     sealed class HostProcess : IDisposable
     {
         readonly Process process;
         readonly List<string> lines = new List<string>();
 
-        public HostProcess(string exe, params string[] environment)
+        public HostProcess(string exe, bool terminal = false, params string[] environment)
         {
-            var info = new ProcessStartInfo("mono", exe)
+            var info = new ProcessStartInfo(terminal ? "script" : "mono", terminal ? "-qfc \"mono " + exe + "\" /dev/null" : exe)
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                 UseShellExecute = false,
@@ -25,11 +28,16 @@ namespace Tests
             foreach (var pair in environment.Select(e => e.Split('=')))
                 info.EnvironmentVariables[pair[0]] = pair[1];
             process = Process.Start(info);
+            var output = process.StandardOutput;
             new Thread(() =>
             {
-                string line;
-                while ((line = process.StandardOutput.ReadLine()) != null)
-                    lock (lines) { lines.Add(line); Monitor.PulseAll(lines); }
+                try
+                {
+                    string line;
+                    while ((line = output.ReadLine()) != null)
+                        lock (lines) { lines.Add(line); Monitor.PulseAll(lines); }
+                }
+                catch (ObjectDisposedException) { }
             }) { IsBackground = true }.Start();
         }
 
