@@ -10,7 +10,7 @@ namespace System.Messaging
 {
     public enum MessageQueueTransactionType { None, Automatic, Single }
 
-    public class MessageQueue
+    public class MessageQueue : ComponentModel.Component
     {
         readonly string path;
 

@@ -62,11 +62,13 @@ namespace Host4
             Console.WriteLine("\n[tid={0}, tx={1}]  *** PING Service: {2} ***\n", Thread.CurrentThread.GetHashCode(), txStatus, value);
             Console.ResetColor();
 
-            MessageQueue mq = new MessageQueue(strQueueName);
-            // Automatic enlists the send in the ambient transaction, so the message reaches the
-            // queue only if the flowed transaction commits; the queue must be transactional for
-            // this.
-            mq.Send("This is a test message", value.ToString(), MessageQueueTransactionType.Automatic);
+            using (MessageQueue mq = new MessageQueue(strQueueName))
+            {
+                // Automatic enlists the send in the ambient transaction, so the message reaches the
+                // queue only if the flowed transaction commits; the queue must be transactional for
+                // this.
+                mq.Send("This is a test message", value.ToString(), MessageQueueTransactionType.Automatic);
+            }
         }
 
         [OperationBehavior(TransactionScopeRequired = true, TransactionAutoComplete = true)]
@@ -83,8 +85,10 @@ namespace Host4
                 DateTime.Now.ToShortTimeString(), value, 
                 Thread.CurrentThread.GetHashCode());
 
-            MessageQueue mq = new MessageQueue(strQueueName);
-            mq.Send(returnMessage, value.ToString(), MessageQueueTransactionType.Automatic);
+            using (MessageQueue mq = new MessageQueue(strQueueName))
+            {
+                mq.Send(returnMessage, value.ToString(), MessageQueueTransactionType.Automatic);
+            }
 
             return returnMessage;
         }
