@@ -1,5 +1,5 @@
 // Stand-in for System.Messaging (MSMQ): Mono's own runs over RabbitMQ and rejects
-// MessageQueueTransactionType.Automatic. Only what 003_Host4 calls. A queue is a folder under
+// MessageQueueTransactionType.Automatic. Only what Host4 calls. A queue is a folder under
 // the user's local application data (".\private$\test" -> msmq/private$/test); a message is a
 // file holding its label on the first line and its body, serialized as XML, after it.
 using System.IO;

@@ -1,5 +1,5 @@
 // Stand-in for Windows Workflow Foundation 3.x, whose assemblies are empty in Mono: only the types
-// and members that 005_WorkflowLibrary1 and 004_Host use. A workflow instance runs its activities
+// and members that WorkflowLibrary1 and Host use. A workflow instance runs its activities
 // in order on a thread of its own; receive activities take the requests that
 // WorkflowServiceHost (WorkflowServiceHost.cs) hands it. Nothing is persisted.
 using System;
