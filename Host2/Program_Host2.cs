@@ -131,35 +131,35 @@ namespace Host2
 
         internal static void worker(int loop, string name)
         {
-            ChannelFactory<ITest> foobFactory = null;
-            ITest foob = null;
+            ChannelFactory<ITest> channelFactory = null;
+            ITest channel = null;
             try
             {
                 // The name selects a client endpoint from the application configuration.
-                foobFactory = new ChannelFactory<ITest>(name);
-                foob = foobFactory.CreateChannel();
+                channelFactory = new ChannelFactory<ITest>(name);
+                channel = channelFactory.CreateChannel();
                    
-                foob.Ping(loop);
+                channel.Ping(loop);
                 // Ping2 is request-reply, so the client waits here until the service has handled
                 // it; its return value is discarded.
-                foob.Ping2(loop);
-                foob.Ping3(loop);
+                channel.Ping2(loop);
+                channel.Ping3(loop);
 
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console.WriteLine(string.Format("\n[{0}, {1:####.###}]: DONE, tid={2}\n", loop, name, Thread.CurrentThread.GetHashCode()));    
                 Console.ResetColor();
 
-                ((IChannel)foob).Close();
-                foobFactory.Close();               
+                ((IChannel)channel).Close();
+                channelFactory.Close();               
             }
 
             catch (Exception e)
             {
-                if (foob != null)
-                    ((IChannel)foob).Abort();
+                if (channel != null)
+                    ((IChannel)channel).Abort();
 
-                if (foobFactory != null)
-                    foobFactory.Abort();
+                if (channelFactory != null)
+                    channelFactory.Abort();
 
                 Console.ForegroundColor = ConsoleColor.Red;
                 // The inner message is preferred because it usually carries the actual transport
