@@ -106,7 +106,7 @@ namespace Host3
             ServiceHost host = null;
             try
             {
-                using (ServiceHost stockHost = host = new ServiceHost(typeof(Test)))
+                using (host = new ServiceHost(typeof(Test)))
                 {
                     host.Open();
                     // Gives the opened endpoint time to become ready before the client connects.
@@ -154,7 +154,7 @@ namespace Host3
         internal static void worker(int loop, string name, InstanceContext context)
         {
             DuplexChannelFactory<ITest> factory = null;
-            ITest ducplexProxy = null;
+            ITest duplexProxy = null;
 
             try
             {
@@ -162,14 +162,14 @@ namespace Host3
                 factory = new DuplexChannelFactory<ITest>(context, name);
 
                 // create a proxy from the factory
-                ducplexProxy = factory.CreateChannel();
+                duplexProxy = factory.CreateChannel();
 
-                using (new OperationContextScope((IContextChannel)ducplexProxy))
+                using (new OperationContextScope((IContextChannel)duplexProxy))
                 {
                     // Must be set before Ping is sent; it is the address the service sends its
                     // callbacks to.
-                    OperationContext.Current.OutgoingMessageHeaders.ReplyTo = ((IClientChannel)ducplexProxy).LocalAddress;
-                    ducplexProxy.Ping("Hello,  " + loop.ToString());
+                    OperationContext.Current.OutgoingMessageHeaders.ReplyTo = ((IClientChannel)duplexProxy).LocalAddress;
+                    duplexProxy.Ping("Hello,  " + loop.ToString());
 
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console.WriteLine(String.Format("[{0}, {1}]: D O N E, tid={2}", loop, name, Thread.CurrentThread.GetHashCode()));
@@ -182,14 +182,14 @@ namespace Host3
                 }
 
                 // terminate the connection
-                ((IChannel)ducplexProxy).Close();
+                ((IChannel)duplexProxy).Close();
                 factory.Close();
             }
             catch (Exception whatever)
             {
                 // Abort rather than Close, since a faulted channel or factory cannot be closed
                 // cleanly.
-                if (ducplexProxy != null) ((IChannel)ducplexProxy).Abort();
+                if (duplexProxy != null) ((IChannel)duplexProxy).Abort();
                 if (factory != null) factory.Abort();
                 Console.WriteLine(whatever.Message);
             }
