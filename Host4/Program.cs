@@ -213,8 +213,7 @@ namespace Host4
                 // own.
                 using (TransactionScope ts = new TransactionScope())
                 {
-                    string str = string.Empty;
-                    str = testChannel.Ping2(loop);
+                    string str = testChannel.Ping2(loop);
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console.WriteLine("[{0}, {1}]: {2}, tid={3}\n", loop, name, str, Thread.CurrentThread.GetHashCode());
                     Console.ResetColor();
