@@ -170,11 +170,11 @@ namespace Host
         /// </summary>
         internal static void worker(int loop, string name, WorkflowServiceHost host)
         {
-            ChannelFactory<Contract.ITest> srv = null;
+            ChannelFactory<Contract.ITest> factory = null;
             try
             {
-                srv = new ChannelFactory<Contract.ITest>(name);
-                Contract.ITest itest = srv.CreateChannel();
+                factory = new ChannelFactory<Contract.ITest>(name);
+                Contract.ITest itest = factory.CreateChannel();
 
                 // The scope makes this channel's context current for both calls, so any headers or
                 // context set inside it apply to each request.
@@ -199,13 +199,13 @@ namespace Host
 
                 // Closing the factory also closes the channels it created; this only runs if both
                 // calls succeeded.
-                srv.Close();
+                factory.Close();
             }
             catch (Exception ex)
             {
                 // Errors are reported and swallowed, so one failed round does not end the loop in
                 // Main.
-                if (srv != null) srv.Abort();
+                if (factory != null) factory.Abort();
 
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine("\n" + ex.Message);
